@@ -80,10 +80,14 @@ namespace TelviVo
 
         private async Task CollectLogsAsync()
         {
+            // A second run would share the temp folder, so the button stays disabled until this one ends.
+            collectLogsButton.Enabled = false;
             progressBar.Visible = true;
             // Marquee style shows activity without a measured percentage, since the steps report
             // no progress.
             progressBar.Style = ProgressBarStyle.Marquee;
+            bool archived = false;
+            string error = null;
             // The collection runs on a pool thread so the form stays responsive. Code after the
             // await resumes on the UI thread, where the progress bar may be touched.
             await Task.Run(() =>
@@ -103,8 +107,8 @@ namespace TelviVo
 
                 string selberaFolder = Path.Combine(@"C:\Program Files\Selbera");
 
-                // Any exception not handled inside a step ends the remaining steps, and it is
-                // recorded only in activity.txt.
+                // Any exception not handled inside a step ends the remaining steps. It is recorded in
+                // activity.txt and shown to the user.
                 try
                 {
                     // CreateDirectory does nothing if the folder already exists.
@@ -128,15 +132,12 @@ namespace TelviVo
                     RunCommand(activityLog, "nvidia-smi -q -x", Path.Combine(tempDir, "nvidia-smi-out.txt"));
 
                     Log(activityLog, "Running amdgpu-util...");
-                    // No outputFile is passed, so nothing is captured here. PowerShell writes
-                    // amd-gpus.txt inside selberaFolder itself, and the next line copies it from
-                    // there.
-                    RunCommand(activityLog, $"powershell -Command \"Set-Location -Path '{selberaFolder}'; .\\amdgpu-util.exe > amd-gpus.txt\"");
-                    CopySingleFile(activityLog, Path.Combine(selberaFolder, "amd-gpus.txt"), tempDir);
+                    // The utility runs inside selberaFolder, and its output is captured into tempDir,
+                    // since an ordinary user may not write to Program Files.
+                    RunCommand(activityLog, $"powershell -Command \"Set-Location -Path '{selberaFolder}'; .\\amdgpu-util.exe\"", Path.Combine(tempDir, "amd-gpus.txt"));
 
                     Log(activityLog, "Running intelgpu-util...");
-                    RunCommand(activityLog, $"powershell -Command \"Set-Location -Path '{selberaFolder}'; .\\intelgpu-util.exe > intel-gpus.txt\"");
-                    CopySingleFile(activityLog, Path.Combine(selberaFolder, "intel-gpus.txt"), tempDir);
+                    RunCommand(activityLog, $"powershell -Command \"Set-Location -Path '{selberaFolder}'; .\\intelgpu-util.exe\"", Path.Combine(tempDir, "intel-gpus.txt"));
 
                     Log(activityLog, "Copying Mysterium log...");
                     CopySingleFile(activityLog, mysteriumLog, tempDir);
@@ -168,6 +169,7 @@ namespace TelviVo
                     // earlier archive is removed first. Everything under tempDir is included,
                     // activity.txt among it.
                     ZipFile.CreateFromDirectory(tempDir, zipPath);
+                    archived = true;
 
                     Process.Start("explorer.exe", $"/select,\"{zipPath}\"");
 
@@ -177,20 +179,34 @@ namespace TelviVo
                 }
                 catch (Exception ex)
                 {
-                    Log(activityLog, $"Execution error: {ex.Message}");
+                    error = ex.Message;
+                    // The folder is missing when creating it failed, and then nothing can be logged.
+                    if (Directory.Exists(tempDir)) Log(activityLog, $"Execution error: {ex.Message}");
                 }
                 finally
                 {
                     // activity.txt lives inside tempDir, so it is deleted here too; afterwards its
                     // contents survive only inside the archive, and only if the run reached the
-                    // zipping step.
-                    Directory.Delete(tempDir, true);
+                    // zipping step. A folder that can't be deleted is left for the next run.
+                    try
+                    {
+                        Directory.Delete(tempDir, true);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine($"Could not delete {tempDir}: {ex.Message}");
+                    }
                 }
             });
 
             progressBar.Visible = false;
-            MessageBox.Show("The logs have been successfully archived. Please send the archive to Selbera Support.",
-                            "Logs successfully collected!", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            collectLogsButton.Enabled = true;
+            if (archived)
+                MessageBox.Show("The logs have been successfully archived. Please send the archive to Selbera Support.",
+                                "Logs successfully collected!", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            else
+                MessageBox.Show($"The logs could not be archived: {error}",
+                                "Log collection failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         private void CopyLogs(string activityLog, string sourceDir, string destDir)

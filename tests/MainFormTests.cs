@@ -22,8 +22,6 @@ namespace TelviVo.Tests
             if (Directory.Exists(Home)) Directory.Delete(Home, true);
             Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
             Directory.CreateDirectory(Path.GetTempPath());
-            foreach (var file in Directory.GetFiles(Path.Combine(Stubs, @"C:\Program Files\Selbera"), "*.txt"))
-                File.Delete(file);
         }
 
         [Fact]
@@ -54,7 +52,7 @@ namespace TelviVo.Tests
             Write(Path.Combine(Home, ".mysterium", "logs", "mysterium-node.log"));
             Write(ZipPath);
 
-            CollectLogs(Stubs + ":" + Environment.GetEnvironmentVariable("PATH"), Stubs);
+            Assert.Equal("Logs successfully collected!", CollectLogs(Stubs + ":" + Environment.GetEnvironmentVariable("PATH"), Stubs));
 
             using (var zip = ZipFile.OpenRead(ZipPath))
             {
@@ -66,7 +64,10 @@ namespace TelviVo.Tests
                 }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
                 Assert.NotEqual(0, zip.GetEntry("nvidia-smi-out.txt").Length);
                 Assert.Contains("File not found: " + Path.Combine(Selbera, "benchmark.json"), Read(zip, "activity.txt"));
+                Assert.Equal("No AMD GPU found.\n", Read(zip, "amd-gpus.txt"));
             }
+            // An ordinary user may not write to Program Files.
+            Assert.Empty(Directory.GetFiles(Path.Combine(Stubs, @"C:\Program Files\Selbera"), "*.txt"));
             Assert.False(Directory.Exists(Path.Combine(Path.GetTempPath(), "SelberaLogs")));
         }
 
@@ -77,6 +78,18 @@ namespace TelviVo.Tests
 
             using (var zip = ZipFile.OpenRead(ZipPath))
                 Assert.Contains("Error executing", Read(zip, "activity.txt"));
+        }
+
+        [Fact]
+        public void CollectLogsReportsAFailedRun()
+        {
+            Write(Path.Combine(Selbera, "config.json"));
+
+            // A running program holds the file open.
+            using (File.Open(Path.Combine(Selbera, "config.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Equal("Log collection failed", CollectLogs(Stubs + ":" + Environment.GetEnvironmentVariable("PATH"), Stubs));
+
+            Assert.False(File.Exists(ZipPath));
         }
 
         private static void Write(string path)
@@ -97,10 +110,10 @@ namespace TelviVo.Tests
         }
 
         /// <summary>
-        /// Runs the form as Main does, clicks COLLECT LOGS, closes the closing message box and then the form.
-        /// Mono looks for a program in the working folder before PATH.
+        /// Runs the form as Main does, clicks COLLECT LOGS, closes the closing message box and then the form,
+        /// and returns the message box's title. Mono looks for a program in the working folder before PATH.
         /// </summary>
-        private static void CollectLogs(string path, string directory)
+        private static string CollectLogs(string path, string directory)
         {
             string oldPath = Environment.GetEnvironmentVariable("PATH");
             string oldDirectory = Environment.CurrentDirectory;
@@ -110,7 +123,8 @@ namespace TelviVo.Tests
             {
                 var form = new MainForm();
                 var clock = Stopwatch.StartNew();
-                bool clicked = false, messageShown = false;
+                bool clicked = false, enabledWhileCollecting = true;
+                string message = null;
                 var timer = new Timer { Interval = 200 };
                 timer.Tick += (s, e) =>
                 {
@@ -118,16 +132,19 @@ namespace TelviVo.Tests
                     {
                         clicked = true;
                         Button(form, "COLLECT LOGS").PerformClick();
+                        enabledWhileCollecting = Button(form, "COLLECT LOGS").Enabled;
                         return;
                     }
                     foreach (var open in Application.OpenForms.Cast<Form>().ToList())
-                        if (open != form) { open.Close(); messageShown = true; return; }
-                    if (messageShown || clock.ElapsedMilliseconds > 60000) form.Close();
+                        if (open != form) { message = open.Text; open.Close(); return; }
+                    if (message != null || clock.ElapsedMilliseconds > 60000) form.Close();
                 };
                 timer.Start();
                 Application.Run(form);
                 timer.Dispose();
-                Assert.True(messageShown);
+                // A second run would share the temp folder.
+                Assert.False(enabledWhileCollecting);
+                return message;
             }
             finally
             {
