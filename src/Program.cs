@@ -105,7 +105,7 @@ namespace TelviVo
                 string configJson = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selbera", "config.json");
                 string selberaDb = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selbera", "selbera.db");
 
-                string selberaFolder = Path.Combine(@"C:\Program Files\Selbera");
+                string selberaFolder = @"C:\Program Files\Selbera";
 
                 // Any exception not handled inside a step ends the remaining steps. It is recorded in
                 // activity.txt and shown to the user.
