@@ -271,14 +271,14 @@ namespace TelviVo
             {
                 // Going through cmd /c lets commands carry their own arguments and redirections in
                 // one string.
-                var process = new ProcessStartInfo("cmd.exe", "/c " + command)
+                var startInfo = new ProcessStartInfo("cmd.exe", "/c " + command)
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = outputFile != null,
                     CreateNoWindow = true
                 };
 
-                using (var proc = Process.Start(process))
+                using (var proc = Process.Start(startInfo))
                 {
                     if (outputFile != null)
                     {
